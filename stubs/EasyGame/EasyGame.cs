@@ -85,7 +85,7 @@ namespace EasyGame
                 }
                 catch (Exception e)
                 {
-                    Log.Error("failed: {0}", e.InnerException ?? e);
+                    Log.Error("failed: {0}", (e as System.Reflection.TargetInvocationException)?.InnerException ?? e);
                 }
             }
         }
@@ -155,8 +155,7 @@ namespace EasyGame
 
         public static string Post(string url, string body, string contentType, object options)
         {
-            var client = new WebClient { Encoding = Encoding.UTF8, Headers = { [HttpRequestHeader.ContentType] = contentType } };
-            return client.UploadString(url, body);
+            return new WebClient { Encoding = Encoding.UTF8, Headers = { [HttpRequestHeader.ContentType] = contentType } }.UploadString(url, body);
         }
     }
 

@@ -140,6 +140,7 @@ namespace wxTokenService
             string tmpStr = string.Join("", tmpArr);
             var sha1 = SHA1.Create();
             var hashBytes =  sha1.ComputeHash(Encoding.UTF8.GetBytes(tmpStr));
+            sha1.Dispose();
             var sign = string.Join("", hashBytes.Select(h => h.ToString("x2")));
             if (signature != sign)
             {

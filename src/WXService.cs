@@ -167,7 +167,7 @@ namespace wxTokenService
                 if (checkSign(ctx))
                 {
                     ctx.ReadBody();
-                    var doc = OpenXML(ctx.RequestBody);
+                    OpenXML(ctx.RequestBody);
 
                     ctx.SendResponse("", "text/html");
                 }
